@@ -343,7 +343,7 @@ namespace PELSARA.EncryptionTool
           if(File.Exists(StaticRoutines._appData + "\\" + license.LicenseId + ".dll") == false)
           {
             DownloadWindow dl = new DownloadWindow();
-            dl.StartDownloadFile("https://downloads.example/encryptiontool/windows/" + license.LicenseId + ".dll");
+            dl.StartDownloadFile(Properties.Settings.Default.downloadsUrl + license.LicenseId + ".dll");
             dl.ShowDialog();
           }
 
@@ -407,7 +407,7 @@ namespace PELSARA.EncryptionTool
           if (File.Exists(StaticRoutines._appData + "\\" + license.LicenseId + ".dll") == false)
           {
             DownloadWindow dl = new DownloadWindow();
-            dl.StartDownloadFile("https://downloads.example/encryptiontool/windows/" + license.LicenseId + ".dll");
+            dl.StartDownloadFile(Properties.Settings.Default.downloadsUrl + license.LicenseId + ".dll");
             dl.ShowDialog();
           }
         }

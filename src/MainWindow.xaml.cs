@@ -865,6 +865,7 @@ namespace PELSARA.EncryptionTool
             byte[] privateKey = new byte[8];
             string pwdCfgFile = string.Empty;
             bool envisionSettingsVisible = false;
+            bool pdfPasswordVisible = false;
 
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
@@ -876,6 +877,8 @@ namespace PELSARA.EncryptionTool
 
                 if(stackpanel_envision_settings.Visibility == Visibility.Visible)
                     envisionSettingsVisible = true;
+
+                pdfPasswordVisible = stackpanel_envision_c_pdf_password.Visibility == Visibility.Visible;
 
                 SetProgressBarMax(StaticRoutines._allOriginalFiles.Count);
             }));
@@ -916,7 +919,7 @@ namespace PELSARA.EncryptionTool
             jobLog = new JobLog() { LogType = JobLog.JobLogType.Misc, LogText = "Structured: " + structured.ToString() };
             jobLogList.Add(jobLog);
 
-            if(pdfPassword != string.Empty && stackpanel_envision_settings.Visibility == Visibility.Visible && stackpanel_envision_c_pdf_password.Visibility == Visibility.Visible)
+            if(pdfPassword != string.Empty && envisionSettingsVisible && pdfPasswordVisible)
             {
                 pwdCfgFile = StaticRoutines.CreatePasswordCfg(sourceDirectoryInfo.FullName, structured, pdfPassword);
                 bool exists1 = StaticRoutines._allOriginalFiles.Any(f => f.FullName == pwdCfgFile);
