@@ -77,7 +77,8 @@ namespace PELSARA.EncryptionTool
                 MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            PELSARA.EncryptionTool.Properties.Settings.Default.lastAutoCheckUpdate = DateTime.Now;
+            if (timeDifference.TotalDays >= 1)
+                PELSARA.EncryptionTool.Properties.Settings.Default.lastAutoCheckUpdate = DateTime.Now;
             PELSARA.EncryptionTool.Properties.Settings.Default.Save();
             RegistryRoutines.GetSubscriptions();
             StaticRoutines.CheckSubscriptions();
@@ -174,7 +175,7 @@ namespace PELSARA.EncryptionTool
             {
                 FileAppender fileAppender = log4net.LogManager.GetRepository().GetAppenders()[0] as FileAppender;
 
-                fileAppender.File = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Fabrikam Works\\Encryption Tool\\Logs\\log4net_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".txt";
+                fileAppender.File = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Documents\\Fabrikam Works\\Encryption Tool\\Logs\\log4net_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".txt";
 
                 fileAppender.ActivateOptions();
             }

@@ -240,7 +240,7 @@ namespace PELSARA.EncryptionTool
         }
         public byte[] GetPrivateKey()
         {
-            byte[] privateKey = new byte[8];
+            byte[] privateKey = null;
 
             try
             {
@@ -248,6 +248,7 @@ namespace PELSARA.EncryptionTool
             }
             catch (Exception ex)
             {
+                App.log4Net.Error(ex.ToString());
             }
 
             return privateKey;

@@ -28,6 +28,7 @@ namespace PELSARA.EncryptionTool
                 this.WindowState = WindowState.Maximized;
             }
             this.Loaded += JobLogWindow_Loaded;
+            this.Closed += (s, e) => MainWindow.jobLogList.CollectionChanged -= JobLogList_CollectionChanged;
         }
 
         private void JobLogList_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

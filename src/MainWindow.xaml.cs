@@ -393,7 +393,7 @@ namespace PELSARA.EncryptionTool
                 result = "dll file is corrupted. Please restart software and try again";
             else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Trim() == "")
                 result = "Custom key field is empty";
-            else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Length < 8)
+            else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Trim().Length < 8)
                 result = "Custom key has to be 8 characters long";
             else if (!Directory.Exists(textbox_source_path.Text))
                 result = "Source path does not exist";
@@ -449,7 +449,7 @@ namespace PELSARA.EncryptionTool
                 result = "dll file is corrupted. Please restart software and try again";
             else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Trim() == "")
                 result = "Custom key field is empty";
-            else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Length < 8)
+            else if (radiobutton_custom_key.IsChecked == true && textbox_custom_key.Text.Trim().Length < 8)
                 result = "Custom key has to be 8 characters long";
             else if (!Directory.Exists(textbox_source_path.Text))
                 result = "Source path does not exist";
@@ -966,12 +966,12 @@ namespace PELSARA.EncryptionTool
 
                     if (StaticRoutines._cancellationTokenSource.IsCancellationRequested)
                     {
-                        return;
+                        break;
                     }
                 }
                 else if (StaticRoutines._cancellationTokenSource.IsCancellationRequested)
                 {
-                    return;
+                    break;
                 }
                 
                 try

@@ -79,7 +79,7 @@ namespace PELSARA.EncryptionTool
             if (result == "")
             {
                 ComboBoxItem tbi = combobox_select_prefix.SelectedItem as ComboBoxItem;
-                string email = textbox_email.Text.ToLower();
+                string email = textbox_email.Text.ToLower().Trim();
                 string prefix = tbi.Content.ToString();
                 string first_name = StaticRoutines.FirstLetterToUpper(textbox_first_name.Text.ToLower());
                 string last_name = StaticRoutines.FirstLetterToUpper(textbox_last_name.Text.ToLower());

@@ -61,7 +61,7 @@ namespace PELSARA.EncryptionTool
 
             string encryptedFileName = @"C:\" + fileInfo.Name;
 
-            using (FileStream encryptedStream = new FileStream(encryptedFileName, FileMode.Create))
+            using (FileStream encryptedStream = new FileStream(encryptedFileName, FileMode.CreateNew))
             {
                 using (Aes aes = Aes.Create())
                 {                    
@@ -524,7 +524,9 @@ namespace PELSARA.EncryptionTool
                                 user.UserPasswordSalt = Convert.ToBase64String((byte[])pds);
                             }
                         }
+                        subkey.Close();
                     }
+                    key.Close();
                 }
             }
             catch (Exception ex)
@@ -585,6 +587,7 @@ namespace PELSARA.EncryptionTool
                     {
                         RegistryKey subkey = Registry.LocalMachine.OpenSubKey(_registryPath + subkeyName);
                         object el = subkey.GetValue("el");
+                        subkey.Close();
 
                         string test = string.Empty;
 
@@ -599,6 +602,7 @@ namespace PELSARA.EncryptionTool
                             }
                         }
                     }
+                    key.Close();
                 }
             }
             catch (Exception ex)
@@ -638,11 +642,13 @@ namespace PELSARA.EncryptionTool
                 key.SetValue("on", EncryptStringToBytesAes(organization), RegistryValueKind.Binary);
                 key.SetValue("pdh", passwordHash, RegistryValueKind.Binary);
                 key.SetValue("pds", passwordSalt, RegistryValueKind.Binary);
+                key.Close();
 
             }
             catch (Exception ex)
             {
                 App.log4Net.Error(ex.ToString());
+                throw;
             }
         }
 
@@ -659,6 +665,7 @@ namespace PELSARA.EncryptionTool
                     key.SetValue("dob", EncryptStringToBytesAes(dateOfBirth), RegistryValueKind.Binary);
                     key.SetValue("te", EncryptStringToBytesAes(title), RegistryValueKind.Binary);
                     key.SetValue("on", EncryptStringToBytesAes(organization), RegistryValueKind.Binary);
+                    key.Close();
                 }
             }
             catch (Exception ex)
