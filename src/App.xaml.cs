@@ -47,6 +47,7 @@ namespace PELSARA.EncryptionTool
             {
                 StaticRoutines.AutomaticCheckForUpdates();
                 StaticRoutines.UpdateLicenses();
+                PELSARA.EncryptionTool.Properties.Settings.Default.lastAutoCheckUpdate = DateTime.Now;
             }
 
             StaticRoutines.LoadSoftwareLicenses();
@@ -77,8 +78,6 @@ namespace PELSARA.EncryptionTool
                 MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            if (timeDifference.TotalDays >= 1)
-                PELSARA.EncryptionTool.Properties.Settings.Default.lastAutoCheckUpdate = DateTime.Now;
             PELSARA.EncryptionTool.Properties.Settings.Default.Save();
             RegistryRoutines.GetSubscriptions();
             StaticRoutines.CheckSubscriptions();
