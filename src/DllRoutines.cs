@@ -130,7 +130,7 @@ namespace PELSARA.EncryptionTool
             else
             {
   
-                if ((DeviceType)GetDeviceType() == DeviceType.Videoplayer)
+                if (GetDeviceType() == DeviceType.Videoplayer)
                 {
                     if (GetSupportedDocumentFormats().Contains(sourceFileInfo.Extension.ToLower()))
                     {

@@ -403,13 +403,13 @@ namespace PELSARA.EncryptionTool
                 result = "Source path is in destination path";
             else if (StaticRoutines._allOriginalFiles.Count == 0)
                 result = "Selected source path contains no files. Note - System and hidden folders are ignored";
-            else if((int)_dllRoutines.GetDeviceType() == 0 && _dllRoutines.GetSupportedDocumentFormats().Count >0 && StaticRoutines.DocumentPasswordValid(textbox_pdf_password.Text) != string.Empty && stackpanel_envision_c_pdf_password.Visibility == Visibility.Visible)
+            else if(_dllRoutines.GetDeviceType() == DllRoutines.DeviceType.Videoplayer && _dllRoutines.GetSupportedDocumentFormats().Count >0 && StaticRoutines.DocumentPasswordValid(textbox_pdf_password.Text) != string.Empty && stackpanel_envision_c_pdf_password.Visibility == Visibility.Visible)
                 result = StaticRoutines.DocumentPasswordValid(textbox_pdf_password.Text);
-            else if((int)_dllRoutines.GetDeviceType() == 0 && StructuredCorrectly(textbox_source_path.Text) != string.Empty)
+            else if(_dllRoutines.GetDeviceType() == DllRoutines.DeviceType.Videoplayer && StructuredCorrectly(textbox_source_path.Text) != string.Empty)
                 result = StructuredCorrectly(textbox_source_path.Text);
             else if(textbox_exclude.Text.Trim() != string.Empty && !CanSplit(textbox_exclude.Text))
                 result = "Invalid file extension exclude list";
-            else if((int)_dllRoutines.GetDeviceType() == 0 && combobox_envision_settings_2.SelectedItem == null && radiobutton_not_structured.IsChecked == true)
+            else if(_dllRoutines.GetDeviceType() == DllRoutines.DeviceType.Videoplayer && combobox_envision_settings_2.SelectedItem == null && radiobutton_not_structured.IsChecked == true)
                 result = "Please select what type of files to encrypt from the 'Encrypt' dropdown";
             else if (Win32.GetDiskFreeSpaceEx(textbox_destination_path.Text, out freeBytesForUser, out totalBytes, out freeBytes))
             {
@@ -1353,13 +1353,13 @@ namespace PELSARA.EncryptionTool
 
                         if (radiobutton_structured.Visibility == Visibility.Visible && radiobutton_structured.IsChecked == true)
                         {
-                            if ((int)license.DeviceType == 0 && license.supportedDocumentFormats.Count == 0)
+                            if (license.DeviceType == DllRoutines.DeviceType.Videoplayer && license.supportedDocumentFormats.Count == 0)
                             {
                                 stackpanel_envision_settings_2.Visibility = Visibility.Collapsed;
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
                                 textblock_structured.Text = "Encryption process will go through all folders and files, and will encrypt depending on the folder type (Audio, Video, Image).";
                             }
-                            else if ((int)license.DeviceType == 0 && license.supportedDocumentFormats.Count > 0)
+                            else if (license.DeviceType == DllRoutines.DeviceType.Videoplayer && license.supportedDocumentFormats.Count > 0)
                             {
                                 stackpanel_envision_settings_2.Visibility = Visibility.Collapsed;
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Visible;
@@ -1376,9 +1376,9 @@ namespace PELSARA.EncryptionTool
 
                                 if (content.Contains("Video,"))
                                 {
-                                    if ((int)license.DeviceType == 0 && license.supportedDocumentFormats.Count == 0)
+                                    if (license.DeviceType == DllRoutines.DeviceType.Videoplayer && license.supportedDocumentFormats.Count == 0)
                                         stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
-                                    else if ((int)license.DeviceType == 0 && license.supportedDocumentFormats.Count > 0)
+                                    else if (license.DeviceType == DllRoutines.DeviceType.Videoplayer && license.supportedDocumentFormats.Count > 0)
                                         stackpanel_envision_c_pdf_password.Visibility = Visibility.Visible;
                                 }
                             }
@@ -1680,13 +1680,13 @@ namespace PELSARA.EncryptionTool
             textblock_structured.Visibility = Visibility.Visible;
             textblock_not_structured.Visibility = Visibility.Hidden;
 
-            if ((int)StaticRoutines._selectedLicense.DeviceType == 0 && StaticRoutines._selectedLicense.supportedDocumentFormats.Count == 0)
+            if (StaticRoutines._selectedLicense.DeviceType == DllRoutines.DeviceType.Videoplayer && StaticRoutines._selectedLicense.supportedDocumentFormats.Count == 0)
             {
                 stackpanel_envision_settings_2.Visibility = Visibility.Collapsed;
                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
                 textblock_structured.Text = "Encryption process will go through all folders and files, and will encrypt depending on the folder type (Audio, Video, Image).";
             }
-            else if ((int)StaticRoutines._selectedLicense.DeviceType == 0 && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
+            else if (StaticRoutines._selectedLicense.DeviceType == DllRoutines.DeviceType.Videoplayer && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
             {
                 stackpanel_envision_settings_2.Visibility = Visibility.Collapsed;
                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Visible;
@@ -1718,7 +1718,7 @@ namespace PELSARA.EncryptionTool
                             textblock_pdf_only.Visibility = Visibility.Hidden;
                             stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
 
-                            if ((int)StaticRoutines._selectedLicense.DeviceType == 0 && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
+                            if (StaticRoutines._selectedLicense.DeviceType == DllRoutines.DeviceType.Videoplayer && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Visible;
                             else
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
@@ -1899,7 +1899,7 @@ namespace PELSARA.EncryptionTool
                             textblock_pdf_only.Visibility = Visibility.Hidden;
                             stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
 
-                            if ((int)StaticRoutines._selectedLicense.DeviceType == 0 && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
+                            if (StaticRoutines._selectedLicense.DeviceType == DllRoutines.DeviceType.Videoplayer && StaticRoutines._selectedLicense.supportedDocumentFormats.Count > 0)
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Visible;
                             else
                                 stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
