@@ -35,40 +35,40 @@ namespace PELSARA.EncryptionTool
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                var selectedItem = combobox_log_type.SelectedIndex;
+                var selectedIndex = combobox_log_type.SelectedIndex;
 
 
-                if (selectedItem != -1)
+                if (selectedIndex != -1)
                 {
                     if(MainWindow.jobLogList.Count > 0)
                     {
-                        JobLog ja = MainWindow.jobLogList.Last();
+                        JobLog jobLog = MainWindow.jobLogList.Last();
 
                         //all
-                        if (selectedItem == 0)
+                        if (selectedIndex == 0)
                         {
-                            textbox_console_log.Text += ja.LogText + "\n";
+                            textbox_console_log.Text += jobLog.LogText + "\n";
                         }
                         //information
-                        else if (selectedItem == 1)
+                        else if (selectedIndex == 1)
                         {
-                            if(ja.LogType == JobLog.JobLogType.Information || ja.LogType == JobLog.JobLogType.Misc)
+                            if(jobLog.LogType == JobLog.JobLogType.Information || jobLog.LogType == JobLog.JobLogType.Misc)
                             {
-                                textbox_console_log.Text += ja.LogText + "\n";
+                                textbox_console_log.Text += jobLog.LogText + "\n";
                             }
                         }
-                        else if (selectedItem == 2)
+                        else if (selectedIndex == 2)
                         {
-                            if (ja.LogType == JobLog.JobLogType.Warning || ja.LogType == JobLog.JobLogType.Misc)
+                            if (jobLog.LogType == JobLog.JobLogType.Warning || jobLog.LogType == JobLog.JobLogType.Misc)
                             {
-                                textbox_console_log.Text += ja.LogText + "\n";
+                                textbox_console_log.Text += jobLog.LogText + "\n";
                             }
                         }
-                        else if (selectedItem == 3)
+                        else if (selectedIndex == 3)
                         {
-                            if (ja.LogType == JobLog.JobLogType.Error || ja.LogType == JobLog.JobLogType.Misc)
+                            if (jobLog.LogType == JobLog.JobLogType.Error || jobLog.LogType == JobLog.JobLogType.Misc)
                             {
-                                textbox_console_log.Text += ja.LogText + "\n";
+                                textbox_console_log.Text += jobLog.LogText + "\n";
                             }
                         }
 
@@ -92,35 +92,35 @@ namespace PELSARA.EncryptionTool
             switch (cbi.Content.ToString())
             {
                 case "All":
-                    foreach (JobLog ja in MainWindow.jobLogList)
+                    foreach (JobLog jobLog in MainWindow.jobLogList)
                     {    
-                        text += ja.LogText + "\n";
+                        text += jobLog.LogText + "\n";
                     }
                     break;
                 case "Information":
-                    foreach (JobLog ja in MainWindow.jobLogList)
+                    foreach (JobLog jobLog in MainWindow.jobLogList)
                     {
-                        if (ja.LogType == JobLog.JobLogType.Information || ja.LogType == JobLog.JobLogType.Misc)
+                        if (jobLog.LogType == JobLog.JobLogType.Information || jobLog.LogType == JobLog.JobLogType.Misc)
                         {
-                            text += ja.LogText + "\n";
+                            text += jobLog.LogText + "\n";
                         }
                     }
                     break;
                 case "Warning":
-                    foreach (JobLog ja in MainWindow.jobLogList)
+                    foreach (JobLog jobLog in MainWindow.jobLogList)
                     {
-                        if (ja.LogType == JobLog.JobLogType.Warning || ja.LogType == JobLog.JobLogType.Misc)
+                        if (jobLog.LogType == JobLog.JobLogType.Warning || jobLog.LogType == JobLog.JobLogType.Misc)
                         {
-                            text += ja.LogText + "\n";
+                            text += jobLog.LogText + "\n";
                         }
                     }
                     break;
                 case "Error":
-                    foreach (JobLog ja in MainWindow.jobLogList)
+                    foreach (JobLog jobLog in MainWindow.jobLogList)
                     {
-                        if (ja.LogType == JobLog.JobLogType.Error || ja.LogType == JobLog.JobLogType.Misc)
+                        if (jobLog.LogType == JobLog.JobLogType.Error || jobLog.LogType == JobLog.JobLogType.Misc)
                         {
-                            text += ja.LogText + "\n";
+                            text += jobLog.LogText + "\n";
                         }
                     }
                     break;

@@ -922,13 +922,13 @@ namespace PELSARA.EncryptionTool
             if(pdfPassword != string.Empty && envisionSettingsVisible && pdfPasswordVisible)
             {
                 pwdCfgFile = StaticRoutines.CreatePasswordCfg(sourceDirectoryInfo.FullName, structured, pdfPassword);
-                bool exists1 = StaticRoutines._allOriginalFiles.Any(f => f.FullName == pwdCfgFile);
-                bool exists2 = StaticRoutines._allETFiles.Any(f => f.ETFilePath == pwdCfgFile);
+                bool listedInOriginalFiles = StaticRoutines._allOriginalFiles.Any(f => f.FullName == pwdCfgFile);
+                bool listedInETFiles = StaticRoutines._allETFiles.Any(f => f.ETFilePath == pwdCfgFile);
 
-                if (!exists1)
+                if (!listedInOriginalFiles)
                     StaticRoutines._allOriginalFiles.Add(new FileInfo(pwdCfgFile));
 
-                if(!exists2)    
+                if(!listedInETFiles)    
                     StaticRoutines._allETFiles.Add(new ETFile() { ETFilePath = pwdCfgFile });
 
             }

@@ -22,55 +22,55 @@ namespace PELSARA.EncryptionTool
 
         public string CanRegister()
         {
-            ComboBoxItem odj = combobox_select_prefix.SelectedItem as ComboBoxItem;
-            string sod = "";
+            ComboBoxItem prefixItem = combobox_select_prefix.SelectedItem as ComboBoxItem;
+            string result = "";
 
-            DateTime dod = datepicker.SelectedDate.HasValue ? System.DateTime.Parse((datepicker.SelectedDate).ToString()) : System.DateTime.Now;
+            DateTime dateOfBirth = datepicker.SelectedDate.HasValue ? System.DateTime.Parse((datepicker.SelectedDate).ToString()) : System.DateTime.Now;
 
-            if (odj.Content.ToString() == "Prefix (required)")
+            if (prefixItem.Content.ToString() == "Prefix (required)")
             {
-                sod = "Please select a prefix";
+                result = "Please select a prefix";
             }
             else if (((textbox_first_name.Text.Trim() == "") || Regex.Match(textbox_first_name.Text, @"[^A-Za-z]").Success || textbox_first_name.Text.Length < 2) //First Name Requirements
             || textbox_first_name.Text.Length >= 100)
             {
-                sod = "Invalid First Name";
+                result = "Invalid First Name";
             }
             else if (((textbox_last_name.Text.Trim() == "") || Regex.Match(textbox_last_name.Text, @"[^A-Za-z]").Success || textbox_last_name.Text.Length < 2) //Last Name Requirements
             || textbox_last_name.Text.Length >= 100)
             {
-                sod = "Invalid Last Name";
+                result = "Invalid Last Name";
             }
-            else if (System.DateTime.Now.Year - dod.Year <= 9)
+            else if (System.DateTime.Now.Year - dateOfBirth.Year <= 9)
             {
-                sod = "Invalid Date of Birth";
+                result = "Invalid Date of Birth";
             }
             else if (Regex.Match(textbox_title.Text, @"[^A-Za-z ]").Success || textbox_title.Text.Length >= 100)
             {
-                sod = "Invalid Title/Role";
+                result = "Invalid Title/Role";
             }
             else if (textbox_organization.Text.Length >= 100)
             {
-                sod = "Invalid Organization Name";
+                result = "Invalid Organization Name";
             }
             else if (!Regex.Match(textbox_email.Text.ToLower().Trim(), @"^[\w-\.]+@([\w-]+\.)+[\w-]{2,10}$").Success) //Email Requirements
             {
-                sod = "Invalid email";
+                result = "Invalid email";
             }
             else if (passwordbox_password.Password.ToString().ToLower().Trim() == "")
             {
-                sod = "Password required";
+                result = "Password required";
             }
             else if (passwordbox_password.Password.ToString() != passwordbox_confirm_password.Password.ToString())
             {
-                sod = "Passwords don't match";
+                result = "Passwords don't match";
             }
             else if (RegistryRoutines.UserExists(textbox_email.Text.ToLower().Trim()))
             {
-                sod = "User email already exists";
+                result = "User email already exists";
             }
 
-            return sod;
+            return result;
         }
 
         private void Register(object sender, RoutedEventArgs e)
@@ -78,9 +78,9 @@ namespace PELSARA.EncryptionTool
             string result = CanRegister();
             if (result == "")
             {
-                ComboBoxItem tbi = combobox_select_prefix.SelectedItem as ComboBoxItem;
+                ComboBoxItem prefixItem = combobox_select_prefix.SelectedItem as ComboBoxItem;
                 string email = textbox_email.Text.ToLower().Trim();
-                string prefix = tbi.Content.ToString();
+                string prefix = prefixItem.Content.ToString();
                 string first_name = StaticRoutines.FirstLetterToUpper(textbox_first_name.Text.ToLower());
                 string last_name = StaticRoutines.FirstLetterToUpper(textbox_last_name.Text.ToLower());
                 string title = StaticRoutines.FirstLetterToUpper(textbox_title.Text.ToLower());

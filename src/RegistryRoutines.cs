@@ -41,11 +41,11 @@ namespace PELSARA.EncryptionTool
             }
         }
 
-        public static bool CheckIfKeyExists(RegistryKey? regsitryKey )
+        public static bool CheckIfKeyExists(RegistryKey? registryKey )
         {
             bool keyExists = true;
 
-            if (regsitryKey == null)
+            if (registryKey == null)
             {
                 keyExists = false;
             }
@@ -589,13 +589,13 @@ namespace PELSARA.EncryptionTool
                         object el = subkey.GetValue("el");
                         subkey.Close();
 
-                        string test = string.Empty;
+                        string storedEmail = string.Empty;
 
                         if (el != null && ((byte[])el).Length != 0)
                         {
-                            test = DecryptStringFromBytesAes((byte[])el);
+                            storedEmail = DecryptStringFromBytesAes((byte[])el);
 
-                            if (test == email)
+                            if (storedEmail == email)
                             {
                                 exists = true;
                                 break;
