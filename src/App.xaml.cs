@@ -130,8 +130,7 @@ namespace PELSARA.EncryptionTool
         {
             try
             {
-                string folderPath = string.Empty;
-                folderPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Documents\\Fabrikam Works\\Encryption Tool\\Logs";
+                string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Documents\\Fabrikam Works\\Encryption Tool\\Logs";
 
                 var directory = new DirectoryInfo(folderPath);
 

@@ -73,8 +73,7 @@ namespace PELSARA.EncryptionTool
 
         public static string GenerateAuthToken(string userEmail, int expiresInMinutes = 60)
         {
-            DateTimeOffset expiresAt = DateTimeOffset.UtcNow;
-            expiresAt = expiresAt.AddMinutes(expiresInMinutes);
+            DateTimeOffset expiresAt = DateTimeOffset.UtcNow.AddMinutes(expiresInMinutes);
 
             long expiresAtUnix = expiresAt.ToUnixTimeSeconds();
 

@@ -153,7 +153,6 @@ namespace PELSARA.EncryptionTool
 
         public void EncryptDocuments(FileInfo sourceFileInfo, string destinationFilePath, string password)
         {
-            string fileName = sourceFileInfo.Name.Replace(sourceFileInfo.Extension, string.Empty);
             try
             {
                 // Load and set password on existing PDF

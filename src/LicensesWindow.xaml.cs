@@ -90,7 +90,7 @@ namespace PELSARA.EncryptionTool
                 taskDialog.EnableHyperlinks = true;
                 taskDialog.HyperlinkClicked += TaskDialog_HyperlinkClicked;
                 taskDialog.Buttons.Add(new TaskDialogButton() { ButtonType = ButtonType.Custom, Text = "OK" });
-                TaskDialogButton clickedButton = taskDialog.ShowDialog();
+                taskDialog.ShowDialog();
             }
         }
 
@@ -176,7 +176,7 @@ namespace PELSARA.EncryptionTool
                 taskDialog.EnableHyperlinks = true;
                 taskDialog.HyperlinkClicked += TaskDialog_HyperlinkClicked;
                 taskDialog.Buttons.Add(new TaskDialogButton() { ButtonType = ButtonType.Custom, Text = "OK" });
-                TaskDialogButton clickedButton = taskDialog.ShowDialog();
+                taskDialog.ShowDialog();
             }
         }
 

@@ -216,7 +216,7 @@ namespace PELSARA.EncryptionTool
                 dialog.SelectedPath = Properties.Settings.Default.sourcePath;
                 dialog.InitialDirectory = Properties.Settings.Default.sourcePath;
             }
-            var result = dialog.ShowDialog();
+            dialog.ShowDialog();
 
             if (dialog.SelectedPath.Trim() != "")
             {
@@ -247,7 +247,7 @@ namespace PELSARA.EncryptionTool
                 dialog.SelectedPath = Properties.Settings.Default.destinationPath;
                 dialog.InitialDirectory = Properties.Settings.Default.destinationPath;
             }
-            var result = dialog.ShowDialog();
+            dialog.ShowDialog();
 
             if (dialog.SelectedPath.Trim() != "")
             {
@@ -826,8 +826,7 @@ namespace PELSARA.EncryptionTool
 
         private string ReplaceDoubleBackslash(string path)
         {
-            string r = Regex.Replace(path, @"\\{1,}", @"\");
-            return r;
+            return Regex.Replace(path, @"\\{1,}", @"\");
         }
 
         public static long DirSize(DirectoryInfo d)
@@ -896,9 +895,7 @@ namespace PELSARA.EncryptionTool
             else
                 privateKey = _dllRoutines.SaltPrivateKey(privateKey);
 
-            JobLog jobLog = new JobLog();
-
-            jobLog = new JobLog() { LogType = JobLog.JobLogType.Misc, LogText = "Motherboard S\\N: " + ActivationRoutines.ConvertToMD5(ActivationRoutines.GetMotherBoardSerialNumber()) };
+            JobLog jobLog = new JobLog() { LogType = JobLog.JobLogType.Misc, LogText = "Motherboard S\\N: " + ActivationRoutines.ConvertToMD5(ActivationRoutines.GetMotherBoardSerialNumber()) };
             jobLogList.Add(jobLog);
 
             jobLog = new JobLog() { LogType = JobLog.JobLogType.Misc, LogText = "CPU S\\N: " + ActivationRoutines.ConvertToMD5(ActivationRoutines.GetCpuSerialNumber()) };
@@ -1371,8 +1368,7 @@ namespace PELSARA.EncryptionTool
                         {
                             if (combobox_envision_settings_2.SelectedItem is ComboBoxItem selectedItem)
                             {
-                                string content = string.Empty;
-                                content = ((selectedItem).Content).ToString();
+                                string content = selectedItem.Content.ToString();
 
                                 if (content.Contains("Video,"))
                                 {
