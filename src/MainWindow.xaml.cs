@@ -565,7 +565,7 @@ namespace PELSARA.EncryptionTool
                         results = MapFilesStructured(fileInfos);
                     else
                     {
-                        string choice = (((ComboBoxItem)combobox_envision_settings_2.SelectedItem).Content).ToString();
+                        string choice = ((ComboBoxItem)combobox_envision_settings_2.SelectedItem).Content.ToString();
                         results = MapFilesNotStructured(fileInfos, choice);
                     }
                 }
@@ -590,7 +590,7 @@ namespace PELSARA.EncryptionTool
                         results = MapFilesStructured(fileInfos);
                     else
                     {
-                        string choice = (((ComboBoxItem)combobox_envision_settings_2.SelectedItem).Content).ToString();
+                        string choice = ((ComboBoxItem)combobox_envision_settings_2.SelectedItem).Content.ToString();
                         results = MapFilesNotStructured(fileInfos, choice);
                     }
                 }
@@ -1707,7 +1707,7 @@ namespace PELSARA.EncryptionTool
                 {
                     if (c.SelectedItem is ComboBoxItem selectedItem)
                     {
-                        if (((selectedItem).Content).ToString() == "Video, Audio & Documents Only")
+                        if (selectedItem.Content.ToString() == "Video, Audio & Documents Only")
                         {
                             textblock_images_only.Visibility = Visibility.Hidden;
                             textblock_video_audio_documents_only.Visibility = Visibility.Visible;
@@ -1722,7 +1722,7 @@ namespace PELSARA.EncryptionTool
                             Properties.Settings.Default.structuredOption = 0;
 
                         }
-                        else if (((selectedItem).Content).ToString() == "Images Only")
+                        else if (selectedItem.Content.ToString() == "Images Only")
                         {
                             textblock_images_only.Visibility = Visibility.Visible;
                             textblock_video_audio_documents_only.Visibility = Visibility.Hidden;
@@ -1880,7 +1880,7 @@ namespace PELSARA.EncryptionTool
                 {
                     if (combobox_envision_settings_2.SelectedItem is ComboBoxItem selectedItem)
                     {
-                        if (((selectedItem).Content).ToString() == "Images Only")
+                        if (selectedItem.Content.ToString() == "Images Only")
                         {
                             textblock_images_only.Visibility = Visibility.Visible;
                             textblock_video_audio_documents_only.Visibility = Visibility.Hidden;
@@ -1888,7 +1888,7 @@ namespace PELSARA.EncryptionTool
                             stackpanel_envision_c_pdf_password.Visibility = Visibility.Collapsed;
 
                         }
-                        else if (((selectedItem).Content).ToString() == "Video, Audio & Documents Only")
+                        else if (selectedItem.Content.ToString() == "Video, Audio & Documents Only")
                         {
                             textblock_images_only.Visibility = Visibility.Hidden;
                             textblock_video_audio_documents_only.Visibility = Visibility.Visible;

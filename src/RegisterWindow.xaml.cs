@@ -25,7 +25,7 @@ namespace PELSARA.EncryptionTool
             ComboBoxItem prefixItem = combobox_select_prefix.SelectedItem as ComboBoxItem;
             string result = "";
 
-            DateTime dateOfBirth = datepicker.SelectedDate.HasValue ? System.DateTime.Parse((datepicker.SelectedDate).ToString()) : System.DateTime.Now;
+            DateTime dateOfBirth = datepicker.SelectedDate.HasValue ? System.DateTime.Parse(datepicker.SelectedDate.ToString()) : System.DateTime.Now;
 
             if (prefixItem.Content.ToString() == "Prefix (required)")
             {
@@ -85,7 +85,7 @@ namespace PELSARA.EncryptionTool
                 string last_name = StaticRoutines.FirstLetterToUpper(textbox_last_name.Text.ToLower());
                 string title = StaticRoutines.FirstLetterToUpper(textbox_title.Text.ToLower());
                 string organization = StaticRoutines.FirstLetterToUpper(textbox_organization.Text.ToLower());
-                string dob = System.DateTime.Parse((datepicker.SelectedDate).ToString()).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string dob = System.DateTime.Parse(datepicker.SelectedDate.ToString()).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 byte[] userpasswordHash, userpasswordSalt;
                 UserRoutines.CreatePasswordHash(passwordbox_password.Password.ToString(), out userpasswordHash, out userpasswordSalt);
 
